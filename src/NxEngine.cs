@@ -573,9 +573,10 @@ class NxEngine
                     if (at >= 0) { if (!Regex.IsMatch(lines[at], @"=\s*(off|0|false|no)\s*$", RegexOptions.IgnoreCase)) { lines[at] = k + " = off"; changed = true; } }
                     else
                     {
-                        // The tag line is inserted once, right after the header, and end grows by
-                        // one so the range still covers the section.
-                        if (!lines.Skip(mods + 1).Take(end - mods - 1).Any(l => l.Trim() == IniTag)) { lines.Insert(mods + 1, IniTag); end++; }
+                        // The tag line is inserted once, at the end of the section, so no key of the
+                        // user's follows the added run; end grows by one so the range still covers
+                        // the section.
+                        if (!lines.Skip(mods + 1).Take(end - mods - 1).Any(l => l.Trim() == IniTag)) { lines.Insert(end, IniTag); end++; }
                         int idx = lines.FindIndex(mods + 1, l => l.Trim() == IniTag);
                         // Each new key goes directly under the tag, so added keys sit in reverse
                         // order of C.PortOff, in one run that PortUndo removes.

@@ -186,7 +186,7 @@ internal class NxForm : Form {
         sNx.ForeColor = q == null ? Color.Orange : Color.LightGreen;
         bPort.Enabled = p != null;
         bNx.Enabled = q != null;
-        bRemove.Enabled = targets.Any(t => eng.IsInstalled(t));
+        bRemove.Enabled = targets.Any(t => eng.IsInstalled(t) || Directory.Exists(t.RomfsDir));
         // The manual button stays hidden during a search. With a port, it appears only when
         // neither kind was found; without a port, it appears when no emulator was found.
         bManual.Visible = !searching && (p == null || q == null) && (hasPort ? (p == null && q == null) : q == null);

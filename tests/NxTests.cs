@@ -89,7 +89,7 @@ public class NxTests : IDisposable {
   [Theory]
   [InlineData("", "[mods]|; added by the Arabic setup|hd_ui = off", "[mods]")]
   [InlineData("[gfx]|x = 1", "[gfx]|x = 1||[mods]|; added by the Arabic setup|hd_ui = off", "[gfx]|x = 1||[mods]")]
-  [InlineData("[mods]|mine = on", "[mods]|; added by the Arabic setup|hd_ui = off|mine = on", "[mods]|mine = on")]
+  [InlineData("[mods]|mine = on", "[mods]|mine = on|; added by the Arabic setup|hd_ui = off", "[mods]|mine = on")]
   [InlineData("[mods]|HD_UI = on|mine = on", "[mods]|hd_ui = off|mine = on", "[mods]|hd_ui = off|mine = on")]
   public void PortModsIniTurnsConfiguredModsOffAndBack(string before, string installed, string removed) {
     Make("game/game.exe,game/config/" + (before.Length > 0 ? "mods.ini=" + before : ""));
