@@ -11,7 +11,6 @@ using System.Text;
 using System.Windows.Forms;
 
 static class Program {
-  static Action<string, bool> cliLog;
   [STAThread]
   static int Main(string[] args) {
     if (args.Length >= 2 && args[0] == "--find") {
