@@ -237,9 +237,7 @@ class NxEngine
             // here, on the first matching executable.
             if (name.Contains("ryujinx") || name.Contains("ryubing") || name.Contains("kenji"))
             {
-                string pd = Path.Combine(AppData, "Ryujinx");
-                var nt = Ryu(pd, "Ryujinx");
-                return nt;
+                return Ryu(Path.Combine(AppData, "Ryujinx"), "Ryujinx");
             }
             // For other names each matching word is tried as an AppData subfolder; if none holds
             // valid data, the loop moves on to the next executable.
