@@ -124,8 +124,8 @@ class NxEngine
                 {
                     // In this verbatim pattern the doubled backslash matches one literal backslash
                     // in the key name.
-                    var d0 = Regex.Match(line, @"^\s*load_directory\\default\s*=\s*(\w+)");
-                    if (d0.Success) useDefault = d0.Groups[1].Value.ToLowerInvariant() == "true";
+                    var def = Regex.Match(line, @"^\s*load_directory\\default\s*=\s*(\w+)");
+                    if (def.Success) useDefault = def.Groups[1].Value.ToLowerInvariant() == "true";
                     // Does not match the "\default" line, because only spaces and '=' may follow
                     // the key here.
                     var m = Regex.Match(line, @"^\s*load_directory\s*=\s*(.+?)\s*$");
