@@ -586,7 +586,8 @@ class NxEngine
             }
             // Runs only when asked and when C.PortLang is set; a missing graphics.ini is skipped
             // silently.
-            if (setLanguage && C.PortLang.Length > 0)	            {
+            if (setLanguage && C.PortLang.Length > 0)
+            {
                 string gini = Path.Combine(cfg, "graphics.ini");
                 if (File.Exists(gini))
                 {
